@@ -1,0 +1,9 @@
+namespace ElviLor.Enc.Common
+{
+    public interface IReferenceCounted
+    {
+        void Retain();
+
+        void Release();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElviLor.Enc.Net
+{
+    public interface IChannelMatcher
+    {
+        bool Matches(IChannel channel);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElviLor.Enc.Net
+{
+    public interface ISimulationDomain
+    {
+        ChannelType Channel { get; }
+
+        int Domain { get; }
+    }
+}
