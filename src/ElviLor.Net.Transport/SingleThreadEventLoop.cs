@@ -38,7 +38,6 @@ namespace ElviLor.Enc.Net
                 if (this.tasks.TryTake(out var task, QuietPeriod))
                 {
                     RunTask(task);
-                    continue;
                 }
                 var shutdownAt = Interlocked.Read(ref this.shutdownAt);
                 if (shutdownAt != 0 && Environment.TickCount64 - shutdownAt >= QuietPeriod.TotalMilliseconds)

@@ -57,8 +57,24 @@ namespace ElviLor.Net.Tests
             loop.Execute(_ => throw new InvalidOperationException(), this);
             var shutdown = loop.ShutdownGracefullyAsync();
             loop.Execute(_ => ran.Enqueue(loop.IsEventLoop), this);
+            var producer = new Thread(() =>
+            {
+                while (!shutdown.IsCompleted)
+                {
+                    try
+                    {
+                        loop.Execute(_ => { }, this);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                    Thread.Sleep(10);
+                }
+            }) { IsBackground = true };
+            producer.Start();
 
             await shutdown.WaitAsync(TimeSpan.FromSeconds(5));
+            producer.Join();
             Assert.Equal([true], ran);
             Assert.False(loop.IsEventLoop);
         }
