@@ -58,7 +58,7 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
     {
         ArgumentNullException.ThrowIfNull(unit);
 
-        var metadata = (ISimulationUnitMetadata)unit;
+        ISimulationUnitMetadata metadata = unit;
         if (!SimulationUnitDicts.TryAdd(metadata, unit))
             return this;
 
@@ -416,7 +416,7 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
 
     public virtual void Read(ChannelType channel, object sample = null, int domain = 0)
     {
-        if (sample is null || ((ISimulationEngineInternal)this).IsDisposed) return;
+        if (sample is null || IsDisposed) return;
         var timestamp = DateTimeOffset.Now;
 
         // 도메인별 입력 유닛으로 직접 해결 - 전체 유닛을 순회하지 않음
@@ -614,7 +614,7 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
     #region ISimulationEngineInternal
     void ISimulationEngineInternal.UpdateConnectedDomain(int domain, IChannel channel)
     {
-        if (((ISimulationEngineInternal)this).IsDisposed) return;
+        if (IsDisposed) return;
         ConnectedDomain[domain] = channel;
     }
 
