@@ -424,15 +424,13 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
         if (!unitsByDomain.TryGetValue(domain, out var simulationUnit)) return;
         if (!IsValidDomain(domain, simulationUnit, channel)) return;
 
-        var pubsubType = PubSubType.Subscription;
-
-        monitoringUnit?.Update(pubsubType, timestamp, channel, domain, sample);
+        monitoringUnit?.Update(PubSubType.Subscription, timestamp, channel, domain, sample);
 
         // 전송 데이터 복사 없이 레퍼런스 카운팅으로 소유권을 넘김
         if (SimulatedMessageQueue.TryGetValue(simulationUnit, out var queue))
         {
             (sample as IReferenceCounted)?.Retain();
-            var simulatedMessage = new SimulatedMessage(sample, domain, timestamp, simulationUnit, channel, pubsubType);
+            var simulatedMessage = new SimulatedMessage(sample, domain, timestamp, simulationUnit, channel, PubSubType.Subscription);
 
             // 셧다운 경쟁으로 큐가 닫혔으면 배출에 기대지 않고 여기서 해제
             if (!queue.Post(simulatedMessage))
@@ -444,7 +442,6 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
     public virtual async Task WriteAsync(ChannelType channel, object sample, int domain, ISimulationUnit simulationUnit = null)
     {
         if (sample is null) return;
-        var sampleType = sample.GetType();
 
         if (channel == ChannelType.TCP && UseConnectedDomain)
         {
@@ -492,12 +489,10 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
         }
 
         // 전송 후 발행으로 모니터링에 집계
-        var pubsubType = PubSubType.Publication;
-        var timestamp = DateTimeOffset.Now;
-        monitoringUnit?.Update(pubsubType, timestamp, channel, domain, sample);
+        monitoringUnit?.Update(PubSubType.Publication, DateTimeOffset.Now, channel, domain, sample);
 
         // 발행 내용은 수신 처리와 대칭으로 기록 유닛에도 기록 - 유닛별 순서 큐는 거치지 않음
-        if (RecordingUnitDicts.TryGetValue(sampleType, out var recordingUnit) && recordingUnit is not null)
+        if (RecordingUnitDicts.TryGetValue(sample.GetType(), out var recordingUnit) && recordingUnit is not null)
             await recordingUnit.WriteAsync(sample).ConfigureAwait(false);
     }
 
