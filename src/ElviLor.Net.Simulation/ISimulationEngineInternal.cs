@@ -5,9 +5,9 @@ namespace ElviLor.Enc.Net
     {
         bool IsDisposed { get; }
 
-        ISimulationEngine AddChannelGroup(IChannelGroup channel, int domain);
+        ISimulationEngine AddChannelGroup(IChannelGroup group, int domain);
 
-        ISimulationEngine RemoveChannelGroup(IChannelGroup channel, int domain);
+        ISimulationEngine RemoveChannelGroup(IChannelGroup group, int domain);
 
         ISimulationEngine AddChannel(IChannel channel, int domain);
 

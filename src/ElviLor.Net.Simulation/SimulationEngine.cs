@@ -159,19 +159,19 @@ public class SimulationEngine : DisposableBase, ISimulationEngineInternal, ISimu
     private readonly object _transportSync = new();
 
     /// <summary>채널 그룹을 도메인에 추가</summary>
-    ISimulationEngine ISimulationEngineInternal.AddChannelGroup(IChannelGroup channel, int domain)
+    ISimulationEngine ISimulationEngineInternal.AddChannelGroup(IChannelGroup group, int domain)
     {
-        foreach (var ch in channel)
-            AddChannelInternal(ch, domain);
+        foreach (var channel in group)
+            AddChannelInternal(channel, domain);
 
         return this;
     }
 
     /// <summary>채널 그룹을 도메인에서 제거</summary>
-    ISimulationEngine ISimulationEngineInternal.RemoveChannelGroup(IChannelGroup channel, int domain)
+    ISimulationEngine ISimulationEngineInternal.RemoveChannelGroup(IChannelGroup group, int domain)
     {
-        foreach (var ch in channel)
-            RemoveChannelInternal(ch, domain);
+        foreach (var channel in group)
+            RemoveChannelInternal(channel, domain);
 
         return this;
     }
