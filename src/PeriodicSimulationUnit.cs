@@ -1,5 +1,4 @@
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Net;
 
 namespace ElviLor.Enc.Net
 {

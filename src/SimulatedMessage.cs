@@ -1,5 +1,3 @@
-using ElviLor.Enc.Net;
-
 namespace ElviLor.Enc.Net
 {
     public class SimulatedMessage : ISimulatedMessage

@@ -1,6 +1,3 @@
-using ElviLor.Enc.Common;
-using ElviLor.Enc.Net;
-
 namespace ElviLor.Enc.Net
 {
     public class SimulationData

@@ -1,5 +1,4 @@
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Net;
 using System.Collections.Immutable;
 
 namespace ElviLor.Enc.Net
